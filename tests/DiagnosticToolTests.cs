@@ -1,0 +1,140 @@
+using System.Drawing;
+using System.Text;
+using GPRConfigurationNET;
+using SystemConfiguratorInterface;
+using SystemConfiguratorNET;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public unsafe class DiagnosticToolTests
+{
+	private const string ShortFolder = "/tmp/work";
+	private const string LongFolder = "/usr/share/radar/languages/english";
+
+	internal static void Construct(std.az* s, string text)
+	{
+		fixed (byte* p = Encoding.ASCII.GetBytes(text + "\0"))
+		{
+			Module1.Construct(s, (sbyte*)p);
+		}
+	}
+
+	private static SystemDiagnostic Diagnostic(DiagnosticTool* tool)
+	{
+		return Module1.GetTarget((bn*)*(int*)((byte*)tool + 4));
+	}
+
+	private static void InitSystem(DiagnosticTool* tool, GPR_System_Configuration configuration)
+	{
+		std.az working, language;
+		GPRConfiguration.RadarConfiguration cfg;
+		Construct(&working, ShortFolder);
+		Construct(&language, LongFolder);
+		Module1.Construct(&cfg, configuration);
+		Module1.InitSystem(tool, &working, &language, configuration == null ? null : &cfg);
+		Module1.Destruct(&cfg);
+		Module1.Destruct(&language);
+		Module1.Destruct(&working);
+	}
+
+	[Fact]
+	public void ConstructKeepsMutexAndDiagnosticBelowTwoGiBAndDestructReleasesThem()
+	{
+		DiagnosticTool tool;
+		Module1.Construct(&tool);
+		int mutex = *(int*)&tool;
+		Assert.True(mutex > 0);
+		Assert.True(*(int*)((byte*)&tool + 4) > 0);
+		Assert.IsType<SystemDiagnostic>(Diagnostic(&tool));
+		Module1.Destruct(&tool);
+		Assert.Equal(0, *(int*)((byte*)&tool + 4));
+	}
+
+	[Fact]
+	public void InitSystemHandsOnBothFoldersAndTheConfiguration()
+	{
+		DiagnosticTool tool;
+		Module1.Construct(&tool);
+		GPR_System_Configuration configuration = new GPR_System_Configuration();
+		InitSystem(&tool, configuration);
+		SystemDiagnostic diagnostic = Diagnostic(&tool);
+		Assert.Equal(ShortFolder, diagnostic.WorkingFolder);
+		Assert.Equal(LongFolder, diagnostic.LanguageFolder);
+		Assert.Same(configuration, diagnostic.Configuration);
+		Assert.Contains(ShortFolder, diagnostic.FormDiagnostic.Text);
+		Module1.Destruct(&tool);
+	}
+
+	[Fact]
+	public void InitSystemWithoutConfigurationChangesNothing()
+	{
+		DiagnosticTool tool;
+		Module1.Construct(&tool);
+		InitSystem(&tool, null);
+		Assert.Null(Diagnostic(&tool).WorkingFolder);
+		short sample = 5;
+		Assert.Equal(-1, Module1.AddSweep(&tool, 1, 0, 0, 0, &sample, 1));
+		Module1.Destruct(&tool);
+	}
+
+	[Fact]
+	public void AddSweepPutsSamplesAfterIndexZeroAndCountsPerChannel()
+	{
+		DiagnosticTool tool;
+		Module1.Construct(&tool);
+		InitSystem(&tool, new GPR_System_Configuration());
+		short* data = stackalloc short[] { 7, 8, 9 };
+		Assert.Equal(1, Module1.AddSweep(&tool, 1, 3, 100, 10, data, 3));
+		Assert.Equal(2, Module1.AddSweep(&tool, 1, 4, 101, 11, data, 3));
+		Assert.Equal(1, Module1.AddSweep(&tool, 2, 5, 102, 12, data, 0));
+		ChannelSweep first = Diagnostic(&tool).FormDiagnostic.Channels[1];
+		Assert.Equal(new short[] { 0, 7, 8, 9 }, first.Sweep);
+		Assert.Equal(new[] { 4, 101, 11 }, new[] { first.Code, first.ClockCounter, first.WheelStepCounter });
+		Assert.Equal(new short[] { 0 }, Diagnostic(&tool).FormDiagnostic.Channels[2].Sweep);
+		// A new system forgets the sweeps of the earlier one.
+		InitSystem(&tool, new GPR_System_Configuration());
+		Assert.Equal(1, Module1.AddSweep(&tool, 1, 3, 100, 10, data, 3));
+		// With no diagnostic in its slot, the tool answers -1.
+		int diagnostic = *(int*)((byte*)&tool + 4);
+		*(int*)((byte*)&tool + 4) = 0;
+		Assert.Equal(-1, Module1.AddSweep(&tool, 1, 3, 100, 10, data, 3));
+		*(int*)((byte*)&tool + 4) = diagnostic;
+		Module1.Destruct(&tool);
+	}
+
+	[Fact]
+	public void SetVisibleShowsTheTracesAndHidesTheWindow()
+	{
+		DiagnosticTool tool;
+		Module1.Construct(&tool);
+		InitSystem(&tool, new GPR_System_Configuration());
+		short* data = stackalloc short[] { short.MaxValue, short.MinValue, short.MaxValue };
+		Module1.AddSweep(&tool, 1, 0, 0, 0, data, 3);
+		Module1.SetVisible(&tool, true);
+		Assert.True(Module1.IsVisible(&tool));
+		FormDiagnostic form = Diagnostic(&tool).FormDiagnostic;
+		using (Bitmap bitmap = new Bitmap(form.Width, form.Height))
+		{
+			form.DrawToBitmap(bitmap, new Rectangle(0, 0, form.Width, form.Height));
+			bool trace = false;
+			for (int x = 0; x < bitmap.Width && !trace; x++)
+			{
+				for (int y = 0; y < bitmap.Height && !trace; y++)
+				{
+					trace = bitmap.GetPixel(x, y).ToArgb() == Color.Lime.ToArgb();
+				}
+			}
+			Assert.True(trace);
+		}
+		Module1.SetVisible(&tool, false);
+		Assert.False(Module1.IsVisible(&tool));
+		// Closing the window only hides it, so that it can be shown again.
+		Module1.SetVisible(&tool, true);
+		form.Close();
+		Assert.False(Module1.IsVisible(&tool));
+		Module1.SetVisible(&tool, true);
+		Assert.True(Module1.IsVisible(&tool));
+		Module1.Destruct(&tool);
+	}
+}
