@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -15,10 +16,9 @@ internal static class Program
 		std.az languageFolder;
 		Module1.Construct(&tool);
 		Module1.Construct(&cfg, new GPRConfigurationNET.GPR_System_Configuration());
-		fixed (sbyte* working = new sbyte[] { (sbyte)'/', (sbyte)'t', (sbyte)'m', (sbyte)'p', 0 })
-		fixed (byte* language = System.Text.Encoding.ASCII.GetBytes("/usr/share/radar/languages/english\0"))
+		fixed (byte* working = Encoding.ASCII.GetBytes("/tmp\0"), language = Encoding.ASCII.GetBytes("/usr/share/radar/languages/english\0"))
 		{
-			Module1.Construct(&workingFolder, working);
+			Module1.Construct(&workingFolder, (sbyte*)working);
 			Module1.Construct(&languageFolder, (sbyte*)language);
 		}
 		Module1.InitSystem(&tool, &workingFolder, &languageFolder, &cfg);
