@@ -476,7 +476,7 @@ internal partial class Module1
 
 	/// <summary>
 	/// Does nothing unless both the tool handle and cfg are present. The mutex is released on both
-	/// branches.
+	/// branches, also when the managed initialization throws.
 	/// </summary>
 	internal unsafe static void InitSystem(SystemConfiguratorInterface.DiagnosticTool* t, std.az* workingFolder, std.az* languageFolder, GPRConfiguration.RadarConfiguration* cfg)
 	{
@@ -484,36 +484,42 @@ internal partial class Module1
 		uint diagnostic = (uint)(*(int*)((byte*)t + 4));
 		if (diagnostic != 0u && cfg != null)
 		{
-			System.Windows.Forms.Application.EnableVisualStyles();
-			// GetManagedConfiguration returns a GC handle value for the native configuration. Its
-			// Target is the managed GPR_System_Configuration that is passed on.
-			GPRConfigurationNET.GPR_System_Configuration configuration = (GPRConfigurationNET.GPR_System_Configuration)GCHandle.FromIntPtr(new IntPtr(GetManagedConfiguration(cfg))).Target;
-			sbyte* language;
-			// std.az uses a small-string layout: capacity at offset 20, length at 16. A capacity
-			// of 16 or more means the first 4 bytes point to heap text; otherwise the text is
-			// inline in the object. For example, a 10-character path is read inline and a
-			// 40-character path through the pointer.
-			if ((uint)(*(int*)((byte*)languageFolder + 20)) >= 16u)
+			try
 			{
-				language = (sbyte*)*(int*)languageFolder;
+				System.Windows.Forms.Application.EnableVisualStyles();
+				// GetManagedConfiguration returns a GC handle value for the native configuration. Its
+				// Target is the managed GPR_System_Configuration that is passed on.
+				GPRConfigurationNET.GPR_System_Configuration configuration = (GPRConfigurationNET.GPR_System_Configuration)GCHandle.FromIntPtr(new IntPtr(GetManagedConfiguration(cfg))).Target;
+				sbyte* language;
+				// std.az uses a small-string layout: capacity at offset 20, length at 16. A capacity
+				// of 16 or more means the first 4 bytes point to heap text; otherwise the text is
+				// inline in the object. For example, a 10-character path is read inline and a
+				// 40-character path through the pointer.
+				if ((uint)(*(int*)((byte*)languageFolder + 20)) >= 16u)
+				{
+					language = (sbyte*)*(int*)languageFolder;
+				}
+				else
+				{
+					language = (sbyte*)languageFolder;
+				}
+				sbyte* working;
+				if ((uint)(*(int*)((byte*)workingFolder + 20)) >= 16u)
+				{
+					working = (sbyte*)*(int*)workingFolder;
+				}
+				else
+				{
+					working = (sbyte*)workingFolder;
+				}
+				// Both strings are decoded from the native narrow characters using the default ANSI
+				// code page of new string(sbyte*).
+				GetTarget((bn*)diagnostic).InitSystem(new string(working), new string(language), configuration);
 			}
-			else
+			finally
 			{
-				language = (sbyte*)languageFolder;
+				LeaveCriticalSection((_RTL_CRITICAL_SECTION*)*(int*)t);
 			}
-			sbyte* working;
-			if ((uint)(*(int*)((byte*)workingFolder + 20)) >= 16u)
-			{
-				working = (sbyte*)*(int*)workingFolder;
-			}
-			else
-			{
-				working = (sbyte*)workingFolder;
-			}
-			// Both strings are decoded from the native narrow characters using the default ANSI
-			// code page of new string(sbyte*).
-			GetTarget((bn*)diagnostic).InitSystem(new string(working), new string(language), configuration);
-			LeaveCriticalSection((_RTL_CRITICAL_SECTION*)*(int*)t);
 		}
 		else
 		{
@@ -530,28 +536,34 @@ internal partial class Module1
 		nc((Poco.MutexImpl*)*(int*)t);
 		bn* root = (bn*)*(int*)((byte*)t + 4);
 		int result = -1;
-		if (root != null)
+		try
 		{
-			// The managed array is one element longer than the sweep, and samples go into indices
-			// 1..sweepSize, so index 0 stays 0. For example, sweepSize 3 with data {7,8,9} gives
-			// {0,7,8,9}. The consumer relies on this offset. A sweepSize of zero or less sends a
-			// one-element array holding only 0.
-			short[] sweep = new short[sweepSize + 1];
-			int index = 0;
-			if (0 < sweepSize)
+			if (root != null)
 			{
-				do
+				// The managed array is one element longer than the sweep, and samples go into indices
+				// 1..sweepSize, so index 0 stays 0. For example, sweepSize 3 with data {7,8,9} gives
+				// {0,7,8,9}. The consumer relies on this offset. A sweepSize of zero sends a one-element
+				// array holding only 0, -1 an empty one, and a smaller one throws.
+				short[] sweep = new short[sweepSize + 1];
+				int index = 0;
+				if (0 < sweepSize)
 				{
-					sweep[index + 1] = data[index];
-					index++;
+					do
+					{
+						sweep[index + 1] = data[index];
+						index++;
+					}
+					while (index < sweepSize);
 				}
-				while (index < sweepSize);
+				// The array is passed by ref, so the tool may replace it. The replaced array is not
+				// read back here.
+				result = GetTarget(root).AddSweep(idChannel, code, clockCounter, wheelStepCounter, ref sweep);
 			}
-			// The array is passed by ref, so the tool may replace it. The replaced array is not
-			// read back here.
-			result = GetTarget(root).AddSweep(idChannel, code, clockCounter, wheelStepCounter, ref sweep);
 		}
-		LeaveCriticalSection((_RTL_CRITICAL_SECTION*)*(int*)t);
+		finally
+		{
+			LeaveCriticalSection((_RTL_CRITICAL_SECTION*)*(int*)t);
+		}
 		return result;
 	}
 
@@ -563,28 +575,41 @@ internal partial class Module1
 	{
 		nc((Poco.MutexImpl*)*(int*)t);
 		bn* root = (bn*)*(int*)((byte*)t + 4);
-		if (root != null)
+		try
 		{
-			if (visible)
+			if (root != null)
 			{
-				GetTarget(root).View();
-			}
-			else
-			{
-				GetTarget(root).Hide();
+				if (visible)
+				{
+					GetTarget(root).View();
+				}
+				else
+				{
+					GetTarget(root).Hide();
+				}
 			}
 		}
-		LeaveCriticalSection((_RTL_CRITICAL_SECTION*)*(int*)t);
+		finally
+		{
+			LeaveCriticalSection((_RTL_CRITICAL_SECTION*)*(int*)t);
+		}
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsVisible(SystemConfiguratorInterface.DiagnosticTool* t)
 	{
 		nc((Poco.MutexImpl*)*(int*)t);
-		// The handle slot is read under the lock, so this call should be made only while the tool
-		// exists.
-		bool visible = GetTarget((bn*)*(int*)((byte*)t + 4)).FormDiagnostic.Visible;
-		LeaveCriticalSection((_RTL_CRITICAL_SECTION*)*(int*)t);
+		bool visible;
+		try
+		{
+			// The handle slot is read under the lock, so this call should be made only while the tool
+			// exists.
+			visible = GetTarget((bn*)*(int*)((byte*)t + 4)).FormDiagnostic.Visible;
+		}
+		finally
+		{
+			LeaveCriticalSection((_RTL_CRITICAL_SECTION*)*(int*)t);
+		}
 		return visible;
 	}
 
@@ -1403,7 +1428,7 @@ internal partial class Module1
 						}
 						catch (OutOfMemoryException)
 						{
-							IntPtr block = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*__pexit_list_size * 4u + 8u)));
+							IntPtr block = Marshal.ReAllocHGlobal(new IntPtr(begin), new IntPtr((int)(*__pexit_list_size * 4u + 16u)));
 							end = (delegate*<void>*)((byte*)end + ((byte*)block.ToPointer() - (byte*)begin));
 							begin = (delegate*<void>*)block.ToPointer();
 							*__pexit_list_size = *__pexit_list_size + 4u;

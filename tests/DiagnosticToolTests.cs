@@ -1,5 +1,7 @@
+using System;
 using System.Drawing;
 using System.Text;
+using System.Threading.Tasks;
 using GPRConfigurationNET;
 using SystemConfiguratorInterface;
 using SystemConfiguratorNET;
@@ -36,6 +38,17 @@ public unsafe class DiagnosticToolTests
 		Module1.Destruct(&cfg);
 		Module1.Destruct(&language);
 		Module1.Destruct(&working);
+	}
+
+	// Another thread can take the tool's lock, so a call that threw has released it.
+	private static bool LockIsFree(DiagnosticTool* tool)
+	{
+		IntPtr mutex = new IntPtr(*(int*)tool);
+		return Task.Run(() =>
+		{
+			Module1.Lock((Poco.Mutex*)mutex);
+			Module1.Unlock((Poco.Mutex*)mutex);
+		}).Wait(5000);
 	}
 
 	[Fact]
@@ -75,6 +88,19 @@ public unsafe class DiagnosticToolTests
 		Assert.Null(Diagnostic(&tool).WorkingFolder);
 		short sample = 5;
 		Assert.Equal(-1, Module1.AddSweep(&tool, 1, 0, 0, 0, &sample, 1));
+		// A configuration that was already destroyed holds no handle: InitSystem throws and the
+		// lock is released.
+		std.az folder;
+		GPRConfiguration.RadarConfiguration cfg;
+		Construct(&folder, ShortFolder);
+		Module1.Construct(&cfg, new GPR_System_Configuration());
+		Module1.Destruct(&cfg);
+		DiagnosticTool* t = &tool;
+		std.az* f = &folder;
+		GPRConfiguration.RadarConfiguration* c = &cfg;
+		Assert.Throws<InvalidOperationException>(() => Module1.InitSystem(t, f, f, c));
+		Assert.True(LockIsFree(t));
+		Module1.Destruct(&folder);
 		Module1.Destruct(&tool);
 	}
 
@@ -92,6 +118,9 @@ public unsafe class DiagnosticToolTests
 		Assert.Equal(new short[] { 0, 7, 8, 9 }, first.Sweep);
 		Assert.Equal(new[] { 4, 101, 11 }, new[] { first.Code, first.ClockCounter, first.WheelStepCounter });
 		Assert.Equal(new short[] { 0 }, Diagnostic(&tool).FormDiagnostic.Channels[2].Sweep);
+		DiagnosticTool* t = &tool;
+		Assert.ThrowsAny<SystemException>(() => Module1.AddSweep(t, 1, 0, 0, 0, data, -2));
+		Assert.True(LockIsFree(t));
 		// A new system forgets the sweeps of the earlier one.
 		InitSystem(&tool, new GPR_System_Configuration());
 		Assert.Equal(1, Module1.AddSweep(&tool, 1, 3, 100, 10, data, 3));
@@ -99,6 +128,8 @@ public unsafe class DiagnosticToolTests
 		int diagnostic = *(int*)((byte*)&tool + 4);
 		*(int*)((byte*)&tool + 4) = 0;
 		Assert.Equal(-1, Module1.AddSweep(&tool, 1, 3, 100, 10, data, 3));
+		Assert.Throws<NullReferenceException>(() => Module1.IsVisible(t));
+		Assert.True(LockIsFree(t));
 		*(int*)((byte*)&tool + 4) = diagnostic;
 		Module1.Destruct(&tool);
 	}
@@ -135,6 +166,11 @@ public unsafe class DiagnosticToolTests
 		Assert.False(Module1.IsVisible(&tool));
 		Module1.SetVisible(&tool, true);
 		Assert.True(Module1.IsVisible(&tool));
+		// A disposed window can't be shown again: SetVisible throws and the lock is released.
+		form.Dispose();
+		DiagnosticTool* t = &tool;
+		Assert.Throws<ObjectDisposedException>(() => Module1.SetVisible(t, true));
+		Assert.True(LockIsFree(t));
 		Module1.Destruct(&tool);
 	}
 }
