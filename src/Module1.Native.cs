@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 internal partial class Module1
 {
-	internal unsafe static void nc(Poco.MutexImpl* t)
+	internal unsafe static void LockImpl(Poco.MutexImpl* t)
 	{
 		EnterCriticalSection((_RTL_CRITICAL_SECTION*)t);
 	}
@@ -13,12 +13,12 @@ internal partial class Module1
 	/// capacity _Count|15 and the old block, if any, is freed. Text that lies inside the string
 	/// itself is assigned by offset, so it is moved before anything is freed.
 	/// </summary>
-	internal unsafe static std.az* og(std.az* t, sbyte* _Ptr, uint _Count)
+	internal unsafe static std.az* Assign(std.az* t, sbyte* _Ptr, uint _Count)
 	{
 		if (Inside(t, _Ptr))
 		{
 			sbyte* data = (uint)(*(int*)((byte*)t + 20)) >= 16u ? (sbyte*)*(int*)t : (sbyte*)t;
-			return og(t, t, (uint)((nint)_Ptr - (nint)data), _Count);
+			return Assign(t, t, (uint)((nint)_Ptr - (nint)data), _Count);
 		}
 		if ((uint)(*(int*)((byte*)t + 20)) < _Count)
 		{
@@ -41,7 +41,7 @@ internal partial class Module1
 	/// <summary>
 	/// Assigns _Right from _Roff on, at most _Count chars; uint.MaxValue means to the end.
 	/// </summary>
-	internal unsafe static std.az* og(std.az* t, std.az* _Right, uint _Roff, uint _Count)
+	internal unsafe static std.az* Assign(std.az* t, std.az* _Right, uint _Roff, uint _Count)
 	{
 		uint num = (uint)(*(int*)((byte*)_Right + 16)) - _Roff;
 		if (num < _Count)
@@ -57,13 +57,13 @@ internal partial class Module1
 			ptr[_Count] = 0;
 			return t;
 		}
-		return og(t, ptr + _Roff, _Count);
+		return Assign(t, ptr + _Roff, _Count);
 	}
 
 	/// <summary>
-	/// The wide form of og: 7 chars stay inline, a longer text gets a block from Allocate.
+	/// The wide form of Assign: 7 chars stay inline, a longer text gets a block from Allocate.
 	/// </summary>
-	internal unsafe static std.bj* om(std.bj* t, std.bj* _Right, uint _Roff, uint _Count)
+	internal unsafe static std.bj* Assign(std.bj* t, std.bj* _Right, uint _Roff, uint _Count)
 	{
 		uint num = (uint)(*(int*)((byte*)_Right + 16)) - _Roff;
 		if (num < _Count)
@@ -88,12 +88,12 @@ internal partial class Module1
 		return t;
 	}
 
-	internal unsafe static void* qc(uint _Count, char* _Ptr)
+	internal unsafe static void* Allocate(uint _Count, char* _Ptr)
 	{
 		return @new(_Count << 1);
 	}
 
-	internal unsafe static std._Iterator_base12* mm(std._Iterator_base12* t, std._Iterator_base12* _Right)
+	internal unsafe static std._Iterator_base12* Assign(std._Iterator_base12* t, std._Iterator_base12* _Right)
 	{
 		*(int*)t = *(int*)_Right;
 		return t;

@@ -292,7 +292,7 @@ internal partial class Module1
 	{
 		*((int*)t) = 0;
 		*(int*)((byte*)t + 4) = 0;
-		mm(t, _Right);
+		Assign(t, _Right);
 		return t;
 	}
 
@@ -349,7 +349,7 @@ internal partial class Module1
 
 	internal unsafe static void Lock(Poco.Mutex* t)
 	{
-		nc((Poco.MutexImpl*)t);
+		LockImpl((Poco.MutexImpl*)t);
 	}
 
 	internal unsafe static void Unlock(Poco.Mutex* t)
@@ -391,7 +391,7 @@ internal partial class Module1
 		*(int*)t = (int)mutex;
 		// The mutex is held from here until the LeaveCriticalSection at the end, which covers the
 		// managed allocation and the handle setup.
-		nc((Poco.MutexImpl*)mutex);
+		LockImpl((Poco.MutexImpl*)mutex);
 		SystemConfiguratorNET.SystemDiagnostic diagnostic = new SystemConfiguratorNET.SystemDiagnostic();
 		// A 4-byte block that holds only the GC handle value, so native code can keep the managed
 		// object alive without referencing it directly.
@@ -433,7 +433,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void Destruct(SystemConfiguratorInterface.DiagnosticTool* t)
 	{
-		nc((Poco.MutexImpl*)*(int*)t);
+		LockImpl((Poco.MutexImpl*)*(int*)t);
 		uint stored = (uint)(*(int*)((byte*)t + 4));
 		if (stored != 0u)
 		{
@@ -480,7 +480,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void InitSystem(SystemConfiguratorInterface.DiagnosticTool* t, std.az* workingFolder, std.az* languageFolder, GPRConfiguration.RadarConfiguration* cfg)
 	{
-		nc((Poco.MutexImpl*)*(int*)t);
+		LockImpl((Poco.MutexImpl*)*(int*)t);
 		uint diagnostic = (uint)(*(int*)((byte*)t + 4));
 		if (diagnostic != 0u && cfg != null)
 		{
@@ -533,7 +533,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static int AddSweep(SystemConfiguratorInterface.DiagnosticTool* t, int idChannel, int code, int clockCounter, int wheelStepCounter, short* data, int sweepSize)
 	{
-		nc((Poco.MutexImpl*)*(int*)t);
+		LockImpl((Poco.MutexImpl*)*(int*)t);
 		bn* root = (bn*)*(int*)((byte*)t + 4);
 		int result = -1;
 		try
@@ -573,7 +573,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void SetVisible(SystemConfiguratorInterface.DiagnosticTool* t, [MarshalAs(UnmanagedType.U1)] bool visible)
 	{
-		nc((Poco.MutexImpl*)*(int*)t);
+		LockImpl((Poco.MutexImpl*)*(int*)t);
 		bn* root = (bn*)*(int*)((byte*)t + 4);
 		try
 		{
@@ -598,7 +598,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsVisible(SystemConfiguratorInterface.DiagnosticTool* t)
 	{
-		nc((Poco.MutexImpl*)*(int*)t);
+		LockImpl((Poco.MutexImpl*)*(int*)t);
 		bool visible;
 		try
 		{
@@ -614,7 +614,7 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// A copy starts as an empty inline string (capacity 15, length 0, terminator) before og copies
+	/// A copy starts as an empty inline string (capacity 15, length 0, terminator) before Assign copies
 	/// the whole source (offset 0, count uint.MaxValue meaning "to the end").
 	/// </summary>
 	[SpecialName]
@@ -623,7 +623,7 @@ internal partial class Module1
 		*(int*)((byte*)t + 20) = 15;
 		*(int*)((byte*)t + 16) = 0;
 		*(sbyte*)t = 0;
-		og(t, _Right, 0u, uint.MaxValue);
+		Assign(t, _Right, 0u, uint.MaxValue);
 		return t;
 	}
 
@@ -642,7 +642,7 @@ internal partial class Module1
 			while (*ptr != 0);
 		}
 		int _Count = (int)((nint)ptr - (nint)_Ptr);
-		og(t, _Ptr, (uint)_Count);
+		Assign(t, _Ptr, (uint)_Count);
 		return t;
 	}
 
@@ -676,7 +676,7 @@ internal partial class Module1
 		*(int*)((byte*)t + 20) = 7;
 		*(int*)((byte*)t + 16) = 0;
 		*(short*)t = 0;
-		om(t, _Right, 0u, uint.MaxValue);
+		Assign(t, _Right, 0u, uint.MaxValue);
 		return t;
 	}
 
@@ -776,7 +776,7 @@ internal partial class Module1
 			while (*ptr != 0);
 		}
 		int _Count = (int)((nint)ptr - (nint)_Ptr);
-		return og(t, _Ptr, (uint)_Count);
+		return Assign(t, _Ptr, (uint)_Count);
 	}
 
 	internal unsafe static std.cw* Construct(std.cw* t, std.cp* _Al)
@@ -973,7 +973,7 @@ internal partial class Module1
 
 	internal unsafe static char* Allocate(std.cr* t, uint _Count)
 	{
-		return (char*)qc(_Count, null);
+		return (char*)Allocate(_Count, null);
 	}
 
 	internal unsafe static uint MaxSize(std.cr* t)

@@ -52,7 +52,7 @@ public unsafe class NativeStringTests
 		Assert.Equal(block, *(int*)&s);
 		Assert.Equal("tiny", Text(&s));
 		// Text inside the string is counted to its end at most.
-		Module1.og(&s, (sbyte*)*(int*)&s + 2, 40u);
+		Module1.Assign(&s, (sbyte*)*(int*)&s + 2, 40u);
 		Assert.Equal("ny", Text(&s));
 		Module1.Destruct(&s);
 		Assert.Equal(0u, Module1.Size(&s));
@@ -64,7 +64,7 @@ public unsafe class NativeStringTests
 	{
 		std.bj inline, heap, copy;
 		string text = "wide text beyond seven";
-		*(int*)&heap = (int)Module1.qc((uint)text.Length + 1, null);
+		*(int*)&heap = (int)Module1.Allocate((uint)text.Length + 1, null);
 		*(int*)((byte*)&heap + 20) = text.Length;
 		fixed (char* chars = text)
 		{
