@@ -5,33 +5,31 @@ using System.Security;
 
 internal partial class Module1
 {
-	// Per-process initializers ran (ld), the module is initialized (le), native initializers ran
-	// (lf), count of app domains that loaded the module (lg), this module ran the native start-up
-	// and owes _cexit (lo).
 	[FixedAddressValueType]
-	internal static bool ld;
+	internal static bool initializedPerProcess;
 
 	[FixedAddressValueType]
-	internal static bool le;
+	internal static bool initialized;
 
 	[FixedAddressValueType]
-	internal static bool lf;
+	internal static bool initializedNative;
 
 	[FixedAddressValueType]
-	internal static int lg;
+	internal static int appDomainCount;
 
+	// This module ran the native start-up and owes _cexit.
 	[FixedAddressValueType]
-	internal static bool lo;
+	internal static bool ownsNativeStartup;
 
 	// The per-process exit list: its capacity, and its encoded begin and end.
 	[FixedAddressValueType]
-	internal static uint ls;
+	internal static uint __exit_list_size;
 
 	[FixedAddressValueType]
-	internal static unsafe void* lt;
+	internal static unsafe void* __onexitbegin_m;
 
 	[FixedAddressValueType]
-	internal static unsafe void* lu;
+	internal static unsafe void* __onexitend_m;
 
 	// uint.MaxValue means that the native entry point was not called.
 	internal static uint __native_dllmain_reason = uint.MaxValue;
@@ -59,7 +57,7 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal unsafe static void rh(b.LanguageSupport* t)
+	internal unsafe static void _Initialize(b.LanguageSupport* t)
 	{
 		if (IsInitializationNeeded())
 		{
@@ -68,7 +66,7 @@ internal partial class Module1
 		_initatexit_m();
 		_initatexit_app_domain();
 		InitializeUninitializer(t);
-		le = true;
+		initialized = true;
 		moduleInitialized = 1;
 	}
 
@@ -76,13 +74,13 @@ internal partial class Module1
 	/// A C# build has no per-process or native initializers to run.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool qp()
+	internal static bool HasPerProcess()
 	{
 		return false;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool qq()
+	internal static bool HasNative()
 	{
 		return false;
 	}
@@ -92,25 +90,25 @@ internal partial class Module1
 	/// ended by _cexit, only when this module started it.
 	/// </summary>
 	[SecurityCritical]
-	internal static void qt()
+	internal static void InitializeDefaultDomain()
 	{
-		if (qp())
+		if (HasPerProcess())
 		{
-			ld = true;
+			initializedPerProcess = true;
 		}
-		if (qq() && !lf)
+		if (HasNative() && !initializedNative)
 		{
 			if (__native_startup_state == __enative_startup_state.__uninitialized)
 			{
 				__native_startup_state = __enative_startup_state.__initialized;
-				lo = true;
+				ownsNativeStartup = true;
 			}
-			lf = true;
+			initializedNative = true;
 		}
 	}
 
 	[SecurityCritical]
-	internal unsafe static void rk()
+	internal unsafe static void UninitializeDefaultDomain()
 	{
 		UninitializeDefaultDomain(null);
 	}
@@ -118,7 +116,7 @@ internal partial class Module1
 	[SecurityCritical]
 	internal unsafe static void _exit_callback()
 	{
-		RunExitList(ref lt, ref lu);
+		RunExitList(ref __onexitbegin_m, ref __onexitend_m);
 	}
 
 	[SecurityCritical]
@@ -151,13 +149,13 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal unsafe static void rx(object value)
+	internal unsafe static void AllocLockHandle(object value)
 	{
 		lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
 	}
 
 	[SecuritySafeCritical]
-	internal unsafe static object ry()
+	internal unsafe static object GetLock()
 	{
 		if (lockHandle != null)
 		{
@@ -167,7 +165,7 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal unsafe static void rz()
+	internal unsafe static void FreeLockHandle()
 	{
 		if (lockHandle != null)
 		{

@@ -1055,13 +1055,13 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsInitializationNeeded()
 	{
-		return ((qp() && !ld) || (qq() && !lf && __native_startup_state == __enative_startup_state.__uninitialized)) ? true : false;
+		return ((HasPerProcess() && !initializedPerProcess) || (HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.__uninitialized)) ? true : false;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsInitialized()
 	{
-		return le;
+		return initialized;
 	}
 
 	internal static void ResetInitialized()
@@ -1103,7 +1103,7 @@ internal partial class Module1
 	internal unsafe static void InitializeDefaultAppDomain(b.LanguageSupport* t)
 	{
 		SetTarget((ft*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-		qt();
+		InitializeDefaultDomain();
 	}
 
 	[DebuggerStepThrough]
@@ -1122,20 +1122,20 @@ internal partial class Module1
 
 	/// <summary>
 	/// Runs the exit callbacks and then clears the startup flags, so a later load starts from the
-	/// uninitialized state. _cexit runs only when lo is set.
+	/// uninitialized state. _cexit runs only when ownsNativeStartup is set.
 	/// </summary>
 	[SecurityCritical]
 	internal unsafe static int UninitializeDefaultDomain(void* cookie)
 	{
 		_exit_callback();
-		ld = false;
-		if (lo)
+		initializedPerProcess = false;
+		if (ownsNativeStartup)
 		{
 			_cexit();
 			__native_startup_state = __enative_startup_state.__uninitialized;
-			lo = false;
+			ownsNativeStartup = false;
 		}
-		lf = false;
+		initializedNative = false;
 		return 0;
 	}
 
@@ -1149,11 +1149,11 @@ internal partial class Module1
 		// process-wide step.
 		if (moduleInitialized != 0 && Interlocked.Exchange(ref moduleUninitialized, 1) == 0)
 		{
-			bool flag = Interlocked.Decrement(ref lg) == 0;
+			bool flag = Interlocked.Decrement(ref appDomainCount) == 0;
 			UninitializeAppDomain();
 			if (flag)
 			{
-				rk();
+				UninitializeDefaultDomain();
 			}
 		}
 	}
@@ -1165,11 +1165,11 @@ internal partial class Module1
 	{
 		try
 		{
-			bool flag = Interlocked.Decrement(ref lg) == 0;
+			bool flag = Interlocked.Decrement(ref appDomainCount) == 0;
 			UninitializeAppDomain();
 			if (flag)
 			{
-				rk();
+				UninitializeDefaultDomain();
 			}
 		}
 		catch (Exception ex)
@@ -1215,10 +1215,10 @@ internal partial class Module1
 			}
 			finally
 			{
-				Interlocked.Increment(ref lg);
+				Interlocked.Increment(ref appDomainCount);
 				flag = true;
 			}
-			rh(t);
+			_Initialize(t);
 		}
 		catch (Exception ex)
 		{
@@ -1292,7 +1292,7 @@ internal partial class Module1
 	internal unsafe static void SetLock(object value)
 	{
 		lockHandle = null;
-		rx(value);
+		AllocLockHandle(value);
 	}
 
 	[DebuggerStepThrough]
@@ -1300,12 +1300,12 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsLockValid()
 	{
-		return ry() != null;
+		return GetLock() != null;
 	}
 
 	/// <summary>
 	/// Reference-counted shared lock: the first user creates the lock object and the count restarts
-	/// at 0. When the count returns to 0, rz is called.
+	/// at 0. When the count returns to 0, FreeLockHandle is called.
 	/// </summary>
 	[DebuggerStepThrough]
 	[SecurityCritical]
@@ -1326,7 +1326,7 @@ internal partial class Module1
 		lockRefCount--;
 		if (lockRefCount == 0)
 		{
-			rz();
+			FreeLockHandle();
 		}
 	}
 
@@ -1334,14 +1334,14 @@ internal partial class Module1
 	[SecurityCritical]
 	internal static void AcquireLock()
 	{
-		Monitor.Enter(ry());
+		Monitor.Enter(GetLock());
 	}
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
 	internal static void ReleaseLock()
 	{
-		Monitor.Exit(ry());
+		Monitor.Exit(GetLock());
 	}
 
 	[DebuggerStepThrough]
@@ -1467,9 +1467,9 @@ internal partial class Module1
 		{
 			// 128 bytes holds 32 four-byte entries, which matches the initial size of 32.
 			IntPtr block = Marshal.AllocHGlobal(128);
-			lt = (delegate*<void>*)EncodePointer(block.ToPointer());
-			lu = lt;
-			ls = 32u;
+			__onexitbegin_m = (delegate*<void>*)EncodePointer(block.ToPointer());
+			__onexitend_m = __onexitbegin_m;
+			__exit_list_size = 32u;
 			result = 1;
 		}
 		return result;
