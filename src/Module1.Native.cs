@@ -100,7 +100,7 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Like bn, the configuration holds a strong GC handle to its managed object, released once
+	/// Like SystemDiagnosticRoot, the configuration holds a strong GC handle to its managed object, released once
 	/// through Destruct(RadarConfiguration*).
 	/// </summary>
 	internal unsafe static GPRConfiguration.RadarConfiguration* Construct(GPRConfiguration.RadarConfiguration* t, GPRConfigurationNET.GPR_System_Configuration configuration)

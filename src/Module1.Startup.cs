@@ -44,7 +44,7 @@ internal partial class Module1
 	[ModuleInitializer]
 	internal unsafe static void ModuleConstructor()
 	{
-		b.LanguageSupport languageSupport;
+		CrtImplementationDetails.LanguageSupport languageSupport;
 		Construct(&languageSupport);
 		try
 		{
@@ -57,7 +57,7 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal unsafe static void _Initialize(b.LanguageSupport* t)
+	internal unsafe static void _Initialize(CrtImplementationDetails.LanguageSupport* t)
 	{
 		if (IsInitializationNeeded())
 		{

@@ -12,22 +12,22 @@ internal partial class Module1
 	internal static int moduleUninitialized;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State perProcessState;
+	internal static CrtImplementationDetails.Progress.State perProcessState;
 
 	[FixedAddressValueType]
 	internal static bool entered;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State nativeState;
+	internal static CrtImplementationDetails.Progress.State nativeState;
 
 	[FixedAddressValueType]
 	internal static int moduleInitialized;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State vtablesState;
+	internal static CrtImplementationDetails.Progress.State vtablesState;
 
 	[FixedAddressValueType]
-	internal static b.Progress.State perAppDomainState;
+	internal static CrtImplementationDetails.Progress.State perAppDomainState;
 
 	[FixedAddressValueType]
 	internal static uint __exit_list_size_app_domain;
@@ -395,15 +395,15 @@ internal partial class Module1
 		SystemConfiguratorNET.SystemDiagnostic diagnostic = new SystemConfiguratorNET.SystemDiagnostic();
 		// A 4-byte block that holds only the GC handle value, so native code can keep the managed
 		// object alive without referencing it directly.
-		bn* root = (bn*)@new(4u);
+		SystemDiagnosticRoot* root = (SystemDiagnosticRoot*)@new(4u);
 		bool rooted = false;
-		bn* result;
+		SystemDiagnosticRoot* result;
 		try
 		{
 			if (root != null)
 			{
 				// Alloc gives a normal (strong) handle, so the SystemDiagnostic stays alive until
-				// Destruct(bn*) frees the handle.
+				// Destruct(SystemDiagnosticRoot*) frees the handle.
 				IntPtr handle = (IntPtr)GCHandle.Alloc(diagnostic);
 				*(int*)root = handle.ToInt32();
 				result = root;
@@ -437,7 +437,7 @@ internal partial class Module1
 		uint stored = (uint)(*(int*)((byte*)t + 4));
 		if (stored != 0u)
 		{
-			bn* root = (bn*)stored;
+			SystemDiagnosticRoot* root = (SystemDiagnosticRoot*)stored;
 			*(int*)((byte*)t + 4) = 0;
 			if (root != null)
 			{
@@ -454,7 +454,7 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void* DeletingDestruct(bn* t, uint flags)
+	internal unsafe static void* DeletingDestruct(SystemDiagnosticRoot* t, uint flags)
 	{
 		Destruct(t);
 		if ((flags & 1) != 0)
@@ -514,7 +514,7 @@ internal partial class Module1
 				}
 				// Both strings are decoded from the native narrow characters using the default ANSI
 				// code page of new string(sbyte*).
-				GetTarget((bn*)diagnostic).InitSystem(new string(working), new string(language), configuration);
+				GetTarget((SystemDiagnosticRoot*)diagnostic).InitSystem(new string(working), new string(language), configuration);
 			}
 			finally
 			{
@@ -534,7 +534,7 @@ internal partial class Module1
 	internal unsafe static int AddSweep(SystemConfiguratorInterface.DiagnosticTool* t, int idChannel, int code, int clockCounter, int wheelStepCounter, short* data, int sweepSize)
 	{
 		LockImpl((Poco.MutexImpl*)*(int*)t);
-		bn* root = (bn*)*(int*)((byte*)t + 4);
+		SystemDiagnosticRoot* root = (SystemDiagnosticRoot*)*(int*)((byte*)t + 4);
 		int result = -1;
 		try
 		{
@@ -574,7 +574,7 @@ internal partial class Module1
 	internal unsafe static void SetVisible(SystemConfiguratorInterface.DiagnosticTool* t, [MarshalAs(UnmanagedType.U1)] bool visible)
 	{
 		LockImpl((Poco.MutexImpl*)*(int*)t);
-		bn* root = (bn*)*(int*)((byte*)t + 4);
+		SystemDiagnosticRoot* root = (SystemDiagnosticRoot*)*(int*)((byte*)t + 4);
 		try
 		{
 			if (root != null)
@@ -604,7 +604,7 @@ internal partial class Module1
 		{
 			// The handle slot is read under the lock, so this call should be made only while the tool
 			// exists.
-			visible = GetTarget((bn*)*(int*)((byte*)t + 4)).FormDiagnostic.Visible;
+			visible = GetTarget((SystemDiagnosticRoot*)*(int*)((byte*)t + 4)).FormDiagnostic.Visible;
 		}
 		finally
 		{
@@ -706,9 +706,9 @@ internal partial class Module1
 
 	/// <summary>
 	/// Each call allocates a new strong handle. The handle must be released once through
-	/// Destruct(bn*).
+	/// Destruct(SystemDiagnosticRoot*).
 	/// </summary>
-	internal unsafe static bn* Construct(bn* result, SystemConfiguratorNET.SystemDiagnostic target)
+	internal unsafe static SystemDiagnosticRoot* Construct(SystemDiagnosticRoot* result, SystemConfiguratorNET.SystemDiagnostic target)
 	{
 		IntPtr ptr = (IntPtr)GCHandle.Alloc(target);
 		*(int*)result = ptr.ToInt32();
@@ -717,7 +717,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal unsafe static void Destruct(bn* t)
+	internal unsafe static void Destruct(SystemDiagnosticRoot* t)
 	{
 		GCHandle handle = GCHandle.FromIntPtr(new IntPtr(*(int*)t));
 		handle.Free();
@@ -725,7 +725,7 @@ internal partial class Module1
 	}
 
 	[SecuritySafeCritical]
-	internal unsafe static SystemConfiguratorNET.SystemDiagnostic GetTarget(bn* t)
+	internal unsafe static SystemConfiguratorNET.SystemDiagnostic GetTarget(SystemDiagnosticRoot* t)
 	{
 		return (SystemConfiguratorNET.SystemDiagnostic)GCHandle.FromIntPtr(new IntPtr(*(int*)t)).Target;
 	}
@@ -1015,22 +1015,22 @@ internal partial class Module1
 
 	internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
 	{
-		throw new b.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+		throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
 	}
 
 	internal static void ThrowModuleLoadException(string errorMessage)
 	{
-		throw new b.ModuleLoadException(errorMessage);
+		throw new CrtImplementationDetails.ModuleLoadException(errorMessage);
 	}
 
 	internal static void ThrowModuleLoadException(string errorMessage, Exception innerException)
 	{
-		throw new b.ModuleLoadException(errorMessage, innerException);
+		throw new CrtImplementationDetails.ModuleLoadException(errorMessage, innerException);
 	}
 
 	internal static void RegisterModuleUninitializer(EventHandler handler)
 	{
-		b.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+		CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
 	}
 
 	/// <summary>
@@ -1081,36 +1081,36 @@ internal partial class Module1
 
 	internal static void ResetVtablesState()
 	{
-		vtablesState = b.Progress.State.NotStarted;
+		vtablesState = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
 	internal static void ResetNativeState()
 	{
-		nativeState = b.Progress.State.NotStarted;
+		nativeState = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
 	internal static void ResetPerAppDomainState()
 	{
-		perAppDomainState = b.Progress.State.NotStarted;
+		perAppDomainState = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
 	internal static void ResetPerProcessState()
 	{
-		perProcessState = b.Progress.State.NotStarted;
+		perProcessState = CrtImplementationDetails.Progress.State.NotStarted;
 	}
 
 	[SecurityCritical]
-	internal unsafe static void InitializeDefaultAppDomain(b.LanguageSupport* t)
+	internal unsafe static void InitializeDefaultAppDomain(CrtImplementationDetails.LanguageSupport* t)
 	{
-		SetTarget((ft*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		SetTarget((StringRoot*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
 		InitializeDefaultDomain();
 	}
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal unsafe static void InitializeUninitializer(b.LanguageSupport* t)
+	internal unsafe static void InitializeUninitializer(CrtImplementationDetails.LanguageSupport* t)
 	{
-		SetTarget((ft*)t, "The C++ module failed to load during registration for the unload events.\n");
+		SetTarget((StringRoot*)t, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterModuleUninitializer(new EventHandler(DomainUnload));
 	}
 
@@ -1161,7 +1161,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	[SecurityCritical]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-	internal unsafe static void Cleanup(b.LanguageSupport* t, Exception innerException)
+	internal unsafe static void Cleanup(CrtImplementationDetails.LanguageSupport* t, Exception innerException)
 	{
 		try
 		{
@@ -1183,22 +1183,22 @@ internal partial class Module1
 	}
 
 	[SecurityCritical]
-	internal unsafe static b.LanguageSupport* Construct(b.LanguageSupport* t)
+	internal unsafe static CrtImplementationDetails.LanguageSupport* Construct(CrtImplementationDetails.LanguageSupport* t)
 	{
-		Construct((ft*)t);
+		Construct((StringRoot*)t);
 		return t;
 	}
 
 	[SecurityCritical]
-	internal unsafe static void Destruct(b.LanguageSupport* t)
+	internal unsafe static void Destruct(CrtImplementationDetails.LanguageSupport* t)
 	{
-		Destruct((ft*)t);
+		Destruct((StringRoot*)t);
 	}
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-	internal unsafe static void Initialize(b.LanguageSupport* t)
+	internal unsafe static void Initialize(CrtImplementationDetails.LanguageSupport* t)
 	{
 		// The flag records whether the count was raised, so that Cleanup undoes only an increment
 		// that happened.
@@ -1206,7 +1206,7 @@ internal partial class Module1
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
-			SetTarget((ft*)t, "The C++ module failed to load.\n");
+			SetTarget((StringRoot*)t, "The C++ module failed to load.\n");
 			// The increment and the flag are set in a finally inside a constrained region, so a
 			// thread abort cannot separate them.
 			RuntimeHelpers.PrepareConstrainedRegions();
@@ -1228,7 +1228,7 @@ internal partial class Module1
 			}
 			// The module-load exception carries the message from the most recent SetTarget, which
 			// names the stage that failed.
-			ThrowModuleLoadException(GetTarget((ft*)t), ex);
+			ThrowModuleLoadException(GetTarget((StringRoot*)t), ex);
 		}
 		catch
 		{
@@ -1236,7 +1236,7 @@ internal partial class Module1
 			{
 				Cleanup(t, null);
 			}
-			ThrowModuleLoadException(GetTarget((ft*)t), null);
+			ThrowModuleLoadException(GetTarget((StringRoot*)t), null);
 		}
 	}
 
@@ -1245,7 +1245,7 @@ internal partial class Module1
 	/// </summary>
 	[DebuggerStepThrough]
 	[SecuritySafeCritical]
-	internal unsafe static ft* Construct(ft* t)
+	internal unsafe static StringRoot* Construct(StringRoot* t)
 	{
 		IntPtr ptr = (IntPtr)GCHandle.Alloc(null);
 		*(int*)t = ptr.ToInt32();
@@ -1254,7 +1254,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal unsafe static void Destruct(ft* t)
+	internal unsafe static void Destruct(StringRoot* t)
 	{
 		GCHandle handle = GCHandle.FromIntPtr(new IntPtr(*(int*)t));
 		handle.Free();
@@ -1263,7 +1263,7 @@ internal partial class Module1
 
 	[DebuggerStepThrough]
 	[SecurityCritical]
-	internal unsafe static ft* SetTarget(ft* t, string value)
+	internal unsafe static StringRoot* SetTarget(StringRoot* t, string value)
 	{
 		GCHandle handle = GCHandle.FromIntPtr(new IntPtr(*(int*)t));
 		handle.Target = value;
@@ -1271,7 +1271,7 @@ internal partial class Module1
 	}
 
 	[SecuritySafeCritical]
-	internal unsafe static string GetTarget(ft* t)
+	internal unsafe static string GetTarget(StringRoot* t)
 	{
 		return (string)GCHandle.FromIntPtr(new IntPtr(*(int*)t)).Target;
 	}
@@ -1492,7 +1492,7 @@ internal partial class Module1
 	[DebuggerStepThrough]
 	internal static ModuleHandle GetModuleHandle()
 	{
-		return typeof(b.ThisModule).Module.ModuleHandle;
+		return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
 	}
 
 	[DebuggerStepThrough]

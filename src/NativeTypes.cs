@@ -5,13 +5,13 @@ using System.Runtime.InteropServices;
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 [NativeCppClass]
-internal struct bn
+internal struct SystemDiagnosticRoot
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
 [NativeCppClass]
-internal struct ft
+internal struct StringRoot
 {
 }
 
@@ -64,7 +64,7 @@ namespace GPRConfiguration
 	}
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
 	[StructLayout(LayoutKind.Sequential, Size = 4)]
 	[NativeCppClass]

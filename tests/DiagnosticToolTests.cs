@@ -24,7 +24,7 @@ public unsafe class DiagnosticToolTests
 
 	private static SystemDiagnostic Diagnostic(DiagnosticTool* tool)
 	{
-		return Module1.GetTarget((bn*)*(int*)((byte*)tool + 4));
+		return Module1.GetTarget((SystemDiagnosticRoot*)*(int*)((byte*)tool + 4));
 	}
 
 	private static void InitSystem(DiagnosticTool* tool, GPR_System_Configuration configuration)

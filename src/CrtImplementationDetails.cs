@@ -6,7 +6,7 @@ namespace System.Runtime.CompilerServices
 }
 
 // The C++/CLI runtime's managed classes that the module start-up and unload use.
-namespace b
+namespace CrtImplementationDetails
 {
 	internal class Progress
 	{
