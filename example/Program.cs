@@ -12,8 +12,8 @@ internal static class Program
 		int seconds = args.Length > 0 ? int.Parse(args[0]) : int.MaxValue / 1000;
 		SystemConfiguratorInterface.DiagnosticTool tool;
 		GPRConfiguration.RadarConfiguration cfg;
-		std.az workingFolder;
-		std.az languageFolder;
+		std.@string workingFolder;
+		std.@string languageFolder;
 		Module1.Construct(&tool);
 		Module1.Construct(&cfg, new GPRConfigurationNET.GPR_System_Configuration());
 		fixed (byte* working = Encoding.ASCII.GetBytes("/tmp\0"), language = Encoding.ASCII.GetBytes("/usr/share/radar/languages/english\0"))

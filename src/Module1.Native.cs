@@ -13,7 +13,7 @@ internal partial class Module1
 	/// capacity _Count|15 and the old block, if any, is freed. Text that lies inside the string
 	/// itself is assigned by offset, so it is moved before anything is freed.
 	/// </summary>
-	internal unsafe static std.az* Assign(std.az* t, sbyte* _Ptr, uint _Count)
+	internal unsafe static std.@string* Assign(std.@string* t, sbyte* _Ptr, uint _Count)
 	{
 		if (Inside(t, _Ptr))
 		{
@@ -41,7 +41,7 @@ internal partial class Module1
 	/// <summary>
 	/// Assigns _Right from _Roff on, at most _Count chars; uint.MaxValue means to the end.
 	/// </summary>
-	internal unsafe static std.az* Assign(std.az* t, std.az* _Right, uint _Roff, uint _Count)
+	internal unsafe static std.@string* Assign(std.@string* t, std.@string* _Right, uint _Roff, uint _Count)
 	{
 		uint num = (uint)(*(int*)((byte*)_Right + 16)) - _Roff;
 		if (num < _Count)
@@ -63,7 +63,7 @@ internal partial class Module1
 	/// <summary>
 	/// The wide form of Assign: 7 chars stay inline, a longer text gets a block from Allocate.
 	/// </summary>
-	internal unsafe static std.bj* Assign(std.bj* t, std.bj* _Right, uint _Roff, uint _Count)
+	internal unsafe static std.wstring* Assign(std.wstring* t, std.wstring* _Right, uint _Roff, uint _Count)
 	{
 		uint num = (uint)(*(int*)((byte*)_Right + 16)) - _Roff;
 		if (num < _Count)
@@ -74,7 +74,7 @@ internal partial class Module1
 		if ((uint)(*(int*)((byte*)t + 20)) < _Count)
 		{
 			uint capacity = _Count | 7u;
-			std.cr al;
+			std.allocator_wchar_t al;
 			char* block = Allocate(&al, capacity + 1u);
 			if ((uint)(*(int*)((byte*)t + 20)) >= 8u)
 			{

@@ -130,7 +130,7 @@ internal partial class Module1
 
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-	internal static extern unsafe Poco.SystemException* SystemExceptionConstruct(Poco.SystemException* p0, std.az* p1, int p2);
+	internal static extern unsafe Poco.SystemException* SystemExceptionConstruct(Poco.SystemException* p0, std.@string* p1, int p2);
 
 	[DllImport("MSVCR100.dll", EntryPoint = "__CxxRegisterExceptionObject", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
@@ -478,7 +478,7 @@ internal partial class Module1
 	/// Does nothing unless both the tool handle and cfg are present. The mutex is released on both
 	/// branches, also when the managed initialization throws.
 	/// </summary>
-	internal unsafe static void InitSystem(SystemConfiguratorInterface.DiagnosticTool* t, std.az* workingFolder, std.az* languageFolder, GPRConfiguration.RadarConfiguration* cfg)
+	internal unsafe static void InitSystem(SystemConfiguratorInterface.DiagnosticTool* t, std.@string* workingFolder, std.@string* languageFolder, GPRConfiguration.RadarConfiguration* cfg)
 	{
 		LockImpl((Poco.MutexImpl*)*(int*)t);
 		uint diagnostic = (uint)(*(int*)((byte*)t + 4));
@@ -491,7 +491,7 @@ internal partial class Module1
 				// Target is the managed GPR_System_Configuration that is passed on.
 				GPRConfigurationNET.GPR_System_Configuration configuration = (GPRConfigurationNET.GPR_System_Configuration)GCHandle.FromIntPtr(new IntPtr(GetManagedConfiguration(cfg))).Target;
 				sbyte* language;
-				// std.az uses a small-string layout: capacity at offset 20, length at 16. A capacity
+				// std::string uses a small-string layout: capacity at offset 20, length at 16. A capacity
 				// of 16 or more means the first 4 bytes point to heap text; otherwise the text is
 				// inline in the object. For example, a 10-character path is read inline and a
 				// 40-character path through the pointer.
@@ -618,7 +618,7 @@ internal partial class Module1
 	/// the whole source (offset 0, count uint.MaxValue meaning "to the end").
 	/// </summary>
 	[SpecialName]
-	internal unsafe static std.az* Construct(std.az* t, std.az* _Right)
+	internal unsafe static std.@string* Construct(std.@string* t, std.@string* _Right)
 	{
 		*(int*)((byte*)t + 20) = 15;
 		*(int*)((byte*)t + 16) = 0;
@@ -627,7 +627,7 @@ internal partial class Module1
 		return t;
 	}
 
-	internal unsafe static std.az* Construct(std.az* t, sbyte* _Ptr)
+	internal unsafe static std.@string* Construct(std.@string* t, sbyte* _Ptr)
 	{
 		*(int*)((byte*)t + 20) = 15;
 		*(int*)((byte*)t + 16) = 0;
@@ -650,7 +650,7 @@ internal partial class Module1
 	/// Heap storage is freed only when capacity is 16 or more. The object is then reset to the
 	/// empty inline state, so destroying it twice does not free the same block twice.
 	/// </summary>
-	internal unsafe static void Destruct(std.az* t)
+	internal unsafe static void Destruct(std.@string* t)
 	{
 		if ((uint)(*(int*)((byte*)t + 20)) >= 16u)
 		{
@@ -661,7 +661,7 @@ internal partial class Module1
 		*(sbyte*)t = 0;
 	}
 
-	internal unsafe static uint Size(std.az* t)
+	internal unsafe static uint Size(std.@string* t)
 	{
 		return (uint)(*(int*)((byte*)t + 16));
 	}
@@ -671,7 +671,7 @@ internal partial class Module1
 	/// so capacity 8 or more means heap storage.
 	/// </summary>
 	[SpecialName]
-	internal unsafe static std.bj* Construct(std.bj* t, std.bj* _Right)
+	internal unsafe static std.wstring* Construct(std.wstring* t, std.wstring* _Right)
 	{
 		*(int*)((byte*)t + 20) = 7;
 		*(int*)((byte*)t + 16) = 0;
@@ -680,7 +680,7 @@ internal partial class Module1
 		return t;
 	}
 
-	internal unsafe static void Destruct(std.bj* t)
+	internal unsafe static void Destruct(std.wstring* t)
 	{
 		if ((uint)(*(int*)((byte*)t + 20)) >= 8u)
 		{
@@ -691,7 +691,7 @@ internal partial class Module1
 		*(short*)t = 0;
 	}
 
-	internal unsafe static uint Size(std.bj* t)
+	internal unsafe static uint Size(std.wstring* t)
 	{
 		return (uint)(*(int*)((byte*)t + 16));
 	}
@@ -730,13 +730,13 @@ internal partial class Module1
 		return (SystemConfiguratorNET.SystemDiagnostic)GCHandle.FromIntPtr(new IntPtr(*(int*)t)).Target;
 	}
 
-	internal unsafe static uint Size(std.bo* t)
+	internal unsafe static uint Size(std.vector_bool* t)
 	{
 		return (uint)(*(int*)((byte*)t + 16));
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool Empty(std.bo* t)
+	internal unsafe static bool Empty(std.vector_bool* t)
 	{
 		return *(int*)((byte*)t + 16) == 0;
 	}
@@ -745,13 +745,13 @@ internal partial class Module1
 	/// The element count is the byte distance between begin and end divided by 4, because elements
 	/// are 4 bytes each.
 	/// </summary>
-	internal unsafe static uint Size(std.bp* t)
+	internal unsafe static uint Size(std.vector_int* t)
 	{
 		return (uint)(*(int*)((byte*)t + 4) - *(int*)t >> 2);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool Empty(std.bp* t)
+	internal unsafe static bool Empty(std.vector_int* t)
 	{
 		return *(int*)t == *(int*)((byte*)t + 4);
 	}
@@ -759,12 +759,12 @@ internal partial class Module1
 	/// <summary>
 	/// No bounds check is done; the caller must keep _Pos below Size.
 	/// </summary>
-	internal unsafe static int* At(std.bp* t, uint _Pos)
+	internal unsafe static int* At(std.vector_int* t, uint _Pos)
 	{
 		return (int*)((byte*)(*(int*)t) + (int)(_Pos * 4));
 	}
 
-	internal unsafe static std.az* Assign(std.az* t, sbyte* _Ptr)
+	internal unsafe static std.@string* Assign(std.@string* t, sbyte* _Ptr)
 	{
 		sbyte* ptr = _Ptr;
 		if (*_Ptr != 0)
@@ -779,7 +779,7 @@ internal partial class Module1
 		return Assign(t, _Ptr, (uint)_Count);
 	}
 
-	internal unsafe static std.cw* Construct(std.cw* t, std.cp* _Al)
+	internal unsafe static std.cw* Construct(std.cw* t, std.allocator_char* _Al)
 	{
 		return t;
 	}
@@ -788,18 +788,18 @@ internal partial class Module1
 	{
 	}
 
-	internal unsafe static std.cp* Construct(std.cp* t)
+	internal unsafe static std.allocator_char* Construct(std.allocator_char* t)
 	{
 		return t;
 	}
 
 	[SpecialName]
-	internal unsafe static std.cp* Construct(std.cp* t, std.cp* other)
+	internal unsafe static std.allocator_char* Construct(std.allocator_char* t, std.allocator_char* other)
 	{
 		return t;
 	}
 
-	internal unsafe static std.cz* Construct(std.cz* t, std.cr* _Al)
+	internal unsafe static std.cz* Construct(std.cz* t, std.allocator_wchar_t* _Al)
 	{
 		return t;
 	}
@@ -809,7 +809,7 @@ internal partial class Module1
 	}
 
 	[SpecialName]
-	internal unsafe static std.cr* Construct(std.cr* t, std.cr* other)
+	internal unsafe static std.allocator_wchar_t* Construct(std.allocator_wchar_t* t, std.allocator_wchar_t* other)
 	{
 		return t;
 	}
@@ -820,14 +820,14 @@ internal partial class Module1
 		return t;
 	}
 
-	internal unsafe static std.df* Begin(std.bo* t, std.df* result)
+	internal unsafe static std._Vb_iterator* Begin(std.vector_bool* t, std._Vb_iterator* result)
 	{
 		*(int*)result = *(int*)t;
 		*(int*)((byte*)result + 4) = 0;
 		return result;
 	}
 
-	internal unsafe static void Deallocate(std.cp* t, sbyte* _Ptr, uint count)
+	internal unsafe static void Deallocate(std.allocator_char* t, sbyte* _Ptr, uint count)
 	{
 		delete(_Ptr);
 	}
@@ -836,7 +836,7 @@ internal partial class Module1
 	/// Sets the length and writes the wide terminator at index _Newsize. The buffer must have room
 	/// for _Newsize+1 chars.
 	/// </summary>
-	internal unsafe static void Eos(std.bj* t, uint _Newsize)
+	internal unsafe static void Eos(std.wstring* t, uint _Newsize)
 	{
 		*(int*)((byte*)t + 16) = (int)_Newsize;
 		char* ptr;
@@ -851,7 +851,7 @@ internal partial class Module1
 		*(short*)((byte*)ptr + (_Newsize << 1)) = 0;
 	}
 
-	internal unsafe static void Deallocate(std.cr* t, char* _Ptr, uint count)
+	internal unsafe static void Deallocate(std.allocator_wchar_t* t, char* _Ptr, uint count)
 	{
 		delete(_Ptr);
 	}
@@ -862,7 +862,7 @@ internal partial class Module1
 		return t;
 	}
 
-	internal unsafe static std.df* Construct(std.df* t, uint* _Ptr, std._Container_base0* _Mypvbool)
+	internal unsafe static std._Vb_iterator* Construct(std._Vb_iterator* t, uint* _Ptr, std._Container_base0* _Mypvbool)
 	{
 		*(int*)t = (int)_Ptr;
 		*(int*)((byte*)t + 4) = 0;
@@ -876,7 +876,7 @@ internal partial class Module1
 	/// at bit 3 by -5 gives num -2; -1-num=1, 1&gt;&gt;5=0, so the word moves -4 bytes and the bit
 	/// becomes -2&amp;31=30.
 	/// </summary>
-	internal unsafe static std.df* Advance(std.df* t, int _Off)
+	internal unsafe static std._Vb_iterator* Advance(std._Vb_iterator* t, int _Off)
 	{
 		int num;
 		if (_Off < 0 && (uint)(*(int*)((byte*)t + 4)) < (uint)(-_Off))
@@ -894,14 +894,14 @@ internal partial class Module1
 		return t;
 	}
 
-	internal unsafe static std.dj* Construct(std.dj* t, std.dk* _Right)
+	internal unsafe static std._Vb_reference* Construct(std._Vb_reference* t, std._Vb_iter_base* _Right)
 	{
 		*(int*)t = *(int*)_Right;
 		*(int*)((byte*)t + 4) = *(int*)((byte*)_Right + 4);
 		return t;
 	}
 
-	internal unsafe static uint MaxSize(std.az* t)
+	internal unsafe static uint MaxSize(std.@string* t)
 	{
 		return uint.MaxValue - 1;
 	}
@@ -911,7 +911,7 @@ internal partial class Module1
 	/// false. The terminator position counts as outside.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool Inside(std.az* t, sbyte* _Ptr)
+	internal unsafe static bool Inside(std.@string* t, sbyte* _Ptr)
 	{
 		if (_Ptr != null)
 		{
@@ -944,39 +944,39 @@ internal partial class Module1
 		return false;
 	}
 
-	internal unsafe static uint MaxSize(std.bj* t)
+	internal unsafe static uint MaxSize(std.wstring* t)
 	{
 		return 2147483646u;
 	}
 
-	internal unsafe static std.dk* Construct(std.dk* t, uint* _Ptr, uint _Off, std._Container_base0* _Mypvbool)
+	internal unsafe static std._Vb_iter_base* Construct(std._Vb_iter_base* t, uint* _Ptr, uint _Off, std._Container_base0* _Mypvbool)
 	{
 		*(int*)t = (int)_Ptr;
 		*(int*)((byte*)t + 4) = (int)_Off;
 		return t;
 	}
 
-	internal unsafe static uint* GetPointer(std.dj* t)
+	internal unsafe static uint* GetPointer(std._Vb_reference* t)
 	{
 		return *(uint**)(void*)t;
 	}
 
-	internal unsafe static uint Mask(std.dj* t)
+	internal unsafe static uint Mask(std._Vb_reference* t)
 	{
 		return 1u << *(int*)((byte*)t + 4);
 	}
 
-	internal unsafe static uint MaxSize(std.cp* t)
+	internal unsafe static uint MaxSize(std.allocator_char* t)
 	{
 		return uint.MaxValue;
 	}
 
-	internal unsafe static char* Allocate(std.cr* t, uint _Count)
+	internal unsafe static char* Allocate(std.allocator_wchar_t* t, uint _Count)
 	{
 		return (char*)Allocate(_Count, null);
 	}
 
-	internal unsafe static uint MaxSize(std.cr* t)
+	internal unsafe static uint MaxSize(std.allocator_wchar_t* t)
 	{
 		return 2147483647u;
 	}

@@ -98,13 +98,13 @@ namespace std
 {
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct az
+	internal struct @string
 	{
 	}
 
 	[StructLayout(LayoutKind.Sequential, Size = 24)]
 	[NativeCppClass]
-	internal struct bj
+	internal struct wstring
 	{
 	}
 
@@ -122,13 +122,13 @@ namespace std
 
 	[StructLayout(LayoutKind.Sequential, Size = 20)]
 	[NativeCppClass]
-	internal struct bo
+	internal struct vector_bool
 	{
 	}
 
 	[StructLayout(LayoutKind.Sequential, Size = 12)]
 	[NativeCppClass]
-	internal struct bp
+	internal struct vector_int
 	{
 	}
 
@@ -140,13 +140,13 @@ namespace std
 
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct cp
+	internal struct allocator_char
 	{
 	}
 
 	[StructLayout(LayoutKind.Sequential, Size = 1)]
 	[NativeCppClass]
-	internal struct cr
+	internal struct allocator_wchar_t
 	{
 	}
 
@@ -176,19 +176,19 @@ namespace std
 
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
 	[NativeCppClass]
-	internal struct df
+	internal struct _Vb_iterator
 	{
 	}
 
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
 	[NativeCppClass]
-	internal struct dj
+	internal struct _Vb_reference
 	{
 	}
 
 	[StructLayout(LayoutKind.Sequential, Size = 8)]
 	[NativeCppClass]
-	internal struct dk
+	internal struct _Vb_iter_base
 	{
 	}
 

@@ -14,7 +14,7 @@ public unsafe class DiagnosticToolTests
 	private const string ShortFolder = "/tmp/work";
 	private const string LongFolder = "/usr/share/radar/languages/english";
 
-	internal static void Construct(std.az* s, string text)
+	internal static void Construct(std.@string* s, string text)
 	{
 		fixed (byte* p = Encoding.ASCII.GetBytes(text + "\0"))
 		{
@@ -29,7 +29,7 @@ public unsafe class DiagnosticToolTests
 
 	private static void InitSystem(DiagnosticTool* tool, GPR_System_Configuration configuration)
 	{
-		std.az working, language;
+		std.@string working, language;
 		GPRConfiguration.RadarConfiguration cfg;
 		Construct(&working, ShortFolder);
 		Construct(&language, LongFolder);
@@ -90,13 +90,13 @@ public unsafe class DiagnosticToolTests
 		Assert.Equal(-1, Module1.AddSweep(&tool, 1, 0, 0, 0, &sample, 1));
 		// A configuration that was already destroyed holds no handle: InitSystem throws and the
 		// lock is released.
-		std.az folder;
+		std.@string folder;
 		GPRConfiguration.RadarConfiguration cfg;
 		Construct(&folder, ShortFolder);
 		Module1.Construct(&cfg, new GPR_System_Configuration());
 		Module1.Destruct(&cfg);
 		DiagnosticTool* t = &tool;
-		std.az* f = &folder;
+		std.@string* f = &folder;
 		GPRConfiguration.RadarConfiguration* c = &cfg;
 		Assert.Throws<InvalidOperationException>(() => Module1.InitSystem(t, f, f, c));
 		Assert.True(LockIsFree(t));

@@ -4,7 +4,7 @@ public unsafe class NativeStringTests
 {
 	private const string Long = "a text longer than fifteen chars";
 
-	private static string Text(std.az* s)
+	private static string Text(std.@string* s)
 	{
 		sbyte* data = *(int*)((byte*)s + 20) >= 16 ? (sbyte*)*(int*)s : (sbyte*)s;
 		Assert.Equal(0, data[Module1.Size(s)]);
@@ -14,7 +14,7 @@ public unsafe class NativeStringTests
 	[Fact]
 	public void ShortTextStaysInlineAndLongTextGetsItsOwnBlockBelowTwoGiB()
 	{
-		std.az inline, heap, copy;
+		std.@string inline, heap, copy;
 		DiagnosticToolTests.Construct(&inline, "short");
 		DiagnosticToolTests.Construct(&heap, Long);
 		Assert.Equal(15, *(int*)((byte*)&inline + 20));
@@ -37,7 +37,7 @@ public unsafe class NativeStringTests
 	[Fact]
 	public void AssignGrowsReusesAndTakesTextFromInsideItself()
 	{
-		std.az s;
+		std.@string s;
 		DiagnosticToolTests.Construct(&s, "short");
 		fixed (byte* text = System.Text.Encoding.ASCII.GetBytes(Long + "\0"))
 		{
@@ -62,7 +62,7 @@ public unsafe class NativeStringTests
 	[Fact]
 	public void WideCopyTakesInlineAndHeapText()
 	{
-		std.bj inline, heap, copy;
+		std.wstring inline, heap, copy;
 		string text = "wide text beyond seven";
 		*(int*)&heap = (int)Module1.Allocate((uint)text.Length + 1, null);
 		*(int*)((byte*)&heap + 20) = text.Length;
