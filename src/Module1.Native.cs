@@ -18,7 +18,7 @@ internal partial class Module1
 		if (Inside(t, _Ptr))
 		{
 			sbyte* data = (uint)(*(int*)((byte*)t + 20)) >= 16u ? (sbyte*)*(int*)t : (sbyte*)t;
-			return Assign(t, t, (uint)((nint)_Ptr - (nint)data), _Count);
+			return Assign(t, t, (uint)(_Ptr - data), _Count);
 		}
 		if ((uint)(*(int*)((byte*)t + 20)) < _Count)
 		{

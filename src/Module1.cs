@@ -265,7 +265,7 @@ internal partial class Module1
 			}
 			while (*ptr != 0);
 		}
-		return (uint)((int)((nint)ptr - (nint)_First));
+		return (uint)(ptr - _First);
 	}
 
 	internal unsafe static sbyte* NarrowTraitsMove(sbyte* _First1, sbyte* _First2, uint _Count)
@@ -641,8 +641,7 @@ internal partial class Module1
 			}
 			while (*ptr != 0);
 		}
-		int _Count = (int)((nint)ptr - (nint)_Ptr);
-		Assign(t, _Ptr, (uint)_Count);
+		Assign(t, _Ptr, (uint)(ptr - _Ptr));
 		return t;
 	}
 
@@ -775,8 +774,7 @@ internal partial class Module1
 			}
 			while (*ptr != 0);
 		}
-		int _Count = (int)((nint)ptr - (nint)_Ptr);
-		return Assign(t, _Ptr, (uint)_Count);
+		return Assign(t, _Ptr, (uint)(ptr - _Ptr));
 	}
 
 	internal unsafe static std.cw* Construct(std.cw* t, std.allocator_char* _Al)
@@ -946,7 +944,7 @@ internal partial class Module1
 
 	internal unsafe static uint MaxSize(std.wstring* t)
 	{
-		return 2147483646u;
+		return int.MaxValue - 1;
 	}
 
 	internal unsafe static std._Vb_iter_base* Construct(std._Vb_iter_base* t, uint* _Ptr, uint _Off, std._Container_base0* _Mypvbool)
@@ -958,7 +956,7 @@ internal partial class Module1
 
 	internal unsafe static uint* GetPointer(std._Vb_reference* t)
 	{
-		return *(uint**)(void*)t;
+		return *(uint**)t;
 	}
 
 	internal unsafe static uint Mask(std._Vb_reference* t)
@@ -978,13 +976,13 @@ internal partial class Module1
 
 	internal unsafe static uint MaxSize(std.allocator_wchar_t* t)
 	{
-		return 2147483647u;
+		return int.MaxValue;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NativeDllMainCalled()
 	{
-		return __native_dllmain_reason == uint.MaxValue ? false : true;
+		return __native_dllmain_reason != uint.MaxValue;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -1002,7 +1000,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool NativeVcclritCalled()
 	{
-		return __native_vcclrit_reason == uint.MaxValue ? false : true;
+		return __native_vcclrit_reason != uint.MaxValue;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -1047,7 +1045,7 @@ internal partial class Module1
 	[SecuritySafeCritical]
 	internal unsafe static int DoNothing(void* cookie)
 	{
-		GC.KeepAlive(2147483647);
+		GC.KeepAlive(int.MaxValue);
 		return 0;
 	}
 
@@ -1055,7 +1053,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool IsInitializationNeeded()
 	{
-		return ((HasPerProcess() && !initializedPerProcess) || (HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.__uninitialized)) ? true : false;
+		return (HasPerProcess() && !initializedPerProcess) || (HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.__uninitialized);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -1149,9 +1147,9 @@ internal partial class Module1
 		// process-wide step.
 		if (moduleInitialized != 0 && Interlocked.Exchange(ref moduleUninitialized, 1) == 0)
 		{
-			bool flag = Interlocked.Decrement(ref appDomainCount) == 0;
+			bool lastDomain = Interlocked.Decrement(ref appDomainCount) == 0;
 			UninitializeAppDomain();
-			if (flag)
+			if (lastDomain)
 			{
 				UninitializeDefaultDomain();
 			}
@@ -1165,9 +1163,9 @@ internal partial class Module1
 	{
 		try
 		{
-			bool flag = Interlocked.Decrement(ref appDomainCount) == 0;
+			bool lastDomain = Interlocked.Decrement(ref appDomainCount) == 0;
 			UninitializeAppDomain();
-			if (flag)
+			if (lastDomain)
 			{
 				UninitializeDefaultDomain();
 			}
@@ -1200,14 +1198,14 @@ internal partial class Module1
 	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 	internal unsafe static void Initialize(CrtImplementationDetails.LanguageSupport* t)
 	{
-		// The flag records whether the count was raised, so that Cleanup undoes only an increment
+		// counted records whether the count was raised, so that Cleanup undoes only an increment
 		// that happened.
-		bool flag = false;
+		bool counted = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
 			SetTarget((StringRoot*)t, "The C++ module failed to load.\n");
-			// The increment and the flag are set in a finally inside a constrained region, so a
+			// The increment and counted are set in a finally inside a constrained region, so a
 			// thread abort cannot separate them.
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
@@ -1216,13 +1214,13 @@ internal partial class Module1
 			finally
 			{
 				Interlocked.Increment(ref appDomainCount);
-				flag = true;
+				counted = true;
 			}
 			_Initialize(t);
 		}
 		catch (Exception ex)
 		{
-			if (flag)
+			if (counted)
 			{
 				Cleanup(t, ex);
 			}
@@ -1232,7 +1230,7 @@ internal partial class Module1
 		}
 		catch
 		{
-			if (flag)
+			if (counted)
 			{
 				Cleanup(t, null);
 			}
@@ -1467,7 +1465,7 @@ internal partial class Module1
 		{
 			// 128 bytes holds 32 four-byte entries, which matches the initial size of 32.
 			IntPtr block = Marshal.AllocHGlobal(128);
-			__onexitbegin_m = (delegate*<void>*)EncodePointer(block.ToPointer());
+			__onexitbegin_m = EncodePointer(block.ToPointer());
 			__onexitend_m = __onexitbegin_m;
 			__exit_list_size = 32u;
 			result = 1;
@@ -1482,7 +1480,7 @@ internal partial class Module1
 		if (InitializeLock())
 		{
 			IntPtr block = Marshal.AllocHGlobal(128);
-			__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(block.ToPointer());
+			__onexitbegin_app_domain = EncodePointer(block.ToPointer());
 			__onexitend_app_domain = __onexitbegin_app_domain;
 			__exit_list_size_app_domain = 32u;
 		}
