@@ -100,8 +100,8 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Like SystemDiagnosticRoot, the configuration holds a strong GC handle to its managed object, released once
-	/// through Destruct(RadarConfiguration*).
+	/// Like SystemDiagnosticRoot, the configuration holds a strong GC handle to its managed object,
+	/// released once through Destruct(RadarConfiguration*).
 	/// </summary>
 	internal unsafe static GPRConfiguration.RadarConfiguration* Construct(GPRConfiguration.RadarConfiguration* t, GPRConfigurationNET.GPR_System_Configuration configuration)
 	{
